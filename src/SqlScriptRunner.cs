@@ -20,12 +20,13 @@ namespace Personal.CreateSqlServerDatabase
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static SqlConnection CreateConnection(string database, string userId, string password, string applicationName)
         {
-            // Single quotes are doubled in these values before they go into the connection string.
+            // These values go into the connection string between single quotes, with their single
+            // quotes doubled, so an apostrophe or a semicolon stays part of the value.
             var escapedUserId = userId.Replace(@"'", @"''");
             var escapedPassword = password.Replace(@"'", @"''");
             var escapedApplicationName = applicationName.Replace(@"'", @"''");
             var connectionString =
-                string.Format(@"server=(local);Initial Catalog={0};User ID={1};Password={2};pooling=true;Connection Reset=false;MultipleActiveResultSets=True;Application Name={3}",
+                string.Format(@"server=(local);Initial Catalog={0};User ID='{1}';Password='{2}';pooling=true;Connection Reset=false;MultipleActiveResultSets=True;Application Name='{3}'",
                 database, escapedUserId, escapedPassword, escapedApplicationName);
             return new SqlConnection(connectionString);
         }
@@ -75,6 +76,7 @@ Go"},
                 // With none, the phase runs no scripts.
                 if (item.EndsWith("Script.xml"))
                 {
+                    stream?.Dispose();
                     stream = assembly.GetManifestResourceStream(item);
                 }
             }
@@ -82,7 +84,7 @@ Go"},
             {
                 return paths;
             }
-            var reader = new StreamReader(stream);
+            using var reader = new StreamReader(stream);
             var document = new XmlDocument();
             document.Load(reader);
             var root = document.DocumentElement;
@@ -127,12 +129,13 @@ Go"},
                 // batches.
                 if (item.EndsWith(path))
                 {
+                    stream?.Dispose();
                     stream = assembly.GetManifestResourceStream(item);
                 }
             }
             if (stream != null)
             {
-                var reader = new StreamReader(stream);
+                using var reader = new StreamReader(stream);
                 return reader.ReadToEnd();
             }
             return string.Empty;

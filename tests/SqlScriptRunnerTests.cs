@@ -9,10 +9,10 @@ namespace Personal.CreateSqlServerDatabase.Tests
     {
         private static readonly Dictionary<string, string> Properties = new Dictionary<string, string> { { "[Owner]", "alice" } };
 
-        private static SqlScriptRunner NewRunner(string catalog)
+        private static SqlScriptRunner NewRunner(string catalog, string password = "secret")
         {
             File.Delete(catalog + ".db");
-            return new SqlScriptRunner(catalog, "sa", "secret", "Tests");
+            return new SqlScriptRunner(catalog, "sa", password, "Tests");
         }
 
         private static List<string> Query(string catalog, string sql)
@@ -32,12 +32,14 @@ namespace Personal.CreateSqlServerDatabase.Tests
             return rows;
         }
 
-        [Fact]
-        public void InstallAfterFillsSettingWithTheProperties()
+        [Theory]
+        [InlineData("InstallAfter", "secret")]
+        [InlineData("InstallAfterQuotedPassword", "secret'")]
+        public void InstallAfterFillsSettingWithTheProperties(string catalog, string password)
         {
-            NewRunner("InstallAfter").RunPhase("Install", "After", Properties);
+            NewRunner(catalog, password).RunPhase("Install", "After", Properties);
 
-            Assert.Equal(new[] { "Owner=alice" }, Query("InstallAfter", "SELECT Name, Value FROM Setting"));
+            Assert.Equal(new[] { "Owner=alice" }, Query(catalog, "SELECT Name, Value FROM Setting"));
         }
 
         [Fact]
