@@ -45,9 +45,9 @@ go", @"
 Go"},
                     StringSplitOptions.RemoveEmptyEntries);
 
-            foreach (var item in batches)
+            foreach (var batch in batches)
             {
-                var command = new SqlCommand(item, _connection);
+                var command = new SqlCommand(batch, _connection);
                 // The connection is opened and closed once per batch. Pooling keeps this cheap,
                 // and Close in the finally block stops a failing batch from leaving the connection
                 // open before the exception propagates.
@@ -70,14 +70,14 @@ Go"},
             var assembly = Assembly.GetExecutingAssembly();
             var resourceNames = assembly.GetManifestResourceNames();
             Stream stream = null;
-            foreach (string item in resourceNames)
+            foreach (var resourceName in resourceNames)
             {
                 // When several resource names end in Script.xml, the last one listed is loaded.
                 // With none, the phase runs no scripts.
-                if (item.EndsWith("Script.xml"))
+                if (resourceName.EndsWith("Script.xml"))
                 {
                     stream?.Dispose();
-                    stream = assembly.GetManifestResourceStream(item);
+                    stream = assembly.GetManifestResourceStream(resourceName);
                 }
             }
             if (stream == null)
@@ -122,15 +122,15 @@ Go"},
             var assembly = Assembly.GetExecutingAssembly();
             var resourceNames = assembly.GetManifestResourceNames();
             Stream stream = null;
-            foreach (string item in resourceNames)
+            foreach (var resourceName in resourceNames)
             {
                 // Matching by suffix means the last resource whose name ends in the path wins. A
                 // path with no matching resource gives an empty script, which splits into no
                 // batches.
-                if (item.EndsWith(path))
+                if (resourceName.EndsWith(path))
                 {
                     stream?.Dispose();
-                    stream = assembly.GetManifestResourceStream(item);
+                    stream = assembly.GetManifestResourceStream(resourceName);
                 }
             }
             if (stream != null)
@@ -147,11 +147,11 @@ Go"},
             if (parameters == null || parameters.Count == 0)
                 return script;
 
-            foreach (var item in parameters)
+            foreach (var parameter in parameters)
             {
                 // Keys are replaced in dictionary order, so a value that holds another key can be
                 // replaced again by a later entry.
-                script = script.Replace(item.Key, item.Value);
+                script = script.Replace(parameter.Key, parameter.Value);
             }
             return script;
         }
@@ -161,9 +161,9 @@ Go"},
         {
             var paths = GetScriptPaths(phase, raise);
 
-            foreach (var item in paths)
+            foreach (var path in paths)
             {
-                var script = ReadResource(item);
+                var script = ReadResource(path);
                 script = ReplaceParameters(script, properties);
                 ExecuteScript(script);
             }
