@@ -20,8 +20,9 @@ namespace Personal.CreateSqlServerDatabase
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static SqlConnection CreateConnection(string database, string userId, string password, string applicationName)
         {
-            // These values go into the connection string between single quotes, with their single
-            // quotes doubled, so an apostrophe or a semicolon stays part of the value.
+            // Single quotes are doubled in these values before they go into the connection string.
+            // There they stand between single quotes, so an apostrophe or a semicolon stays part of
+            // the value.
             var escapedUserId = userId.Replace(@"'", @"''");
             var escapedPassword = password.Replace(@"'", @"''");
             var escapedApplicationName = applicationName.Replace(@"'", @"''");
